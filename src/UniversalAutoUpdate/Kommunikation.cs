@@ -37,7 +37,7 @@ namespace UniversalAutoUpdate
             Uri uri = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
             string path = uri.LocalPath;
 
-            string[] pathTeile = path.Split('\\');
+            string[] pathTeile = path.Split('\\', '/');
 
             for (int i = 0; i < pathTeile.Length - 1; i++)
             {
