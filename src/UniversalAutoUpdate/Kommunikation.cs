@@ -213,7 +213,10 @@ namespace UniversalAutoUpdate
                 switch (teile[0].ToUpper().Trim())
                 {
                     case "RUN":
-                        Run = teile[1].Trim();
+                        if (teile.Length > 1)
+                        {
+                            Run = teile[1].Trim();
+                        }
                         break;
 
                 }
@@ -235,7 +238,7 @@ namespace UniversalAutoUpdate
                 string[] neuZeile = neu[i].Split(',');
 
                 bool gleich = false;
-                if (neuZeile[0].Trim().ToUpper() == "RUN")
+                if (neuZeile[0].Trim().ToUpper() == "RUN" || neuZeile.Length < 2)
                 {
                     gleich = true;
                 }
@@ -244,7 +247,7 @@ namespace UniversalAutoUpdate
                     for (int j = 0; j < bestand.GetUpperBound(0) + 1; j++)
                     {
                         string[] bestandZeile = bestand[j].Split(',');
-                        if (bestandZeile[0].Trim() == neuZeile[0].Trim() && bestandZeile[2].Trim() == neuZeile[2].Trim())
+                        if (bestandZeile.Length > 2 && neuZeile.Length > 2 && bestandZeile[0].Trim() == neuZeile[0].Trim() && bestandZeile[2].Trim() == neuZeile[2].Trim())
                         {
                             gleich = true;
                             break;
